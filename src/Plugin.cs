@@ -214,8 +214,8 @@ namespace BetterPortuguese {
                     firstLookup = true;
                     log?.LogInfo("BetterPortuguese: gancho da lista vivo; selecao de genero/fallback permanece no jogo.");
                 }
-                __result = overlay?.Resolve(original, languageChoice == LanguageChoice.portuguese_brazil,
-                    OptionsManager.CurrentLanguage == LanguageChoice.portuguese_brazil, States.Current, vanilla) ?? vanilla;
+                __result = overlay?.Resolve(original, languageChoice == LanguageChoice.BrazilianPortuguese,
+                    OptionsManager.CurrentLanguage == LanguageChoice.BrazilianPortuguese, States.Current, vanilla) ?? vanilla;
             } catch (Exception e) {
                 __result = vanilla;
                 limited?.Write("Postfix preservou retorno: " + e.GetType().Name);

@@ -7,7 +7,7 @@ namespace BetterPortuguese.Core {
       Original=original; Corrected=corrected; original.ValidateIdentity(corrected);
       var formalized=new Dictionary<string,Dictionary<string,object>>(StringComparer.Ordinal);
       var additions=new Dictionary<string,EntryAddition>(StringComparer.Ordinal);
-      foreach(object raw in diff){var d=JsonShape.Object(raw); if(d.ContainsKey("operation")){var add=EntryAddition.Parse(d,original); var targetKey=JsonShape.Text(d["key"],false); if(additions.ContainsKey(targetKey)) throw new FormatException("Duplicate addEntry target"); additions.Add(targetKey,add);continue;}
+      foreach(object raw in diff){var d=JsonShape.Object(raw); if(d.ContainsKey("operation")){var add=EntryAddition.Parse(d,original); var addKey=JsonShape.Text(d["key"],false); if(additions.ContainsKey(addKey)) throw new FormatException("Duplicate addEntry target"); additions.Add(addKey,add);continue;}
         JsonShape.Fields(d,new[]{"id","key","entryIndex","field","before","after","approvalTaskId"}); string key=JsonShape.Text(d["key"],false),f=JsonShape.Text(d["field"],false); int index=JsonShape.Int(d["entryIndex"]); if(!Regex.IsMatch(JsonShape.Text(d["approvalTaskId"],false),"^t_[a-f0-9]{8}$"))throw new FormatException("Approval task missing/invalid"); if(!new[]{"Value","Feminine","Masculine","Neutral"}.Contains(f))throw new FormatException("Unsupported diff field/operation");
         if(!original.Records.TryGetValue(key,out var o)||JsonShape.Text(d["id"],false)!=o.Id||o.Entries==null||index<0||index>=o.Entries.Count)throw new FormatException("Invalid diff target");
         string before=JsonShape.Text(d["before"],true),after=JsonShape.Text(d["after"],true);
@@ -70,6 +70,16 @@ namespace BetterPortuguese.Core {
       if(cat<0){reason="formato/raridade/tipo nao reconhecido";return incoming;}
       if(lines[cat]==noun)return incoming;lines[cat]=noun;return string.Join("\n",lines);
     }
+    // The Fortune status subtitle names its rarity once, as a word of its own; Fortuna is feminine, so that word takes the feminine form.
+    public static string FortuneSubtitle(int rarity,string incoming,out string reason){
+      reason=null;if(incoming==null){reason="subtitulo nulo";return incoming;}
+      if(rarity<0||rarity>=Rarities.Length){reason="raridade desconhecida: "+rarity;return incoming;}
+      string masculine=Rarities[rarity][(int)Agreement.Masculine],feminine=Rarities[rarity][(int)Agreement.Feminine];
+      var lines=incoming.Split('\n');int line=-1,word=-1;string[] words=null;
+      for(int i=0;i<lines.Length;i++){var w=lines[i].Split(' ');for(int j=0;j<w.Length;j++)if(w[j]==masculine||w[j]==feminine){if(line>=0){reason="mais de uma raridade";return incoming;}line=i;word=j;words=w;}}
+      if(line<0){reason="raridade nao encontrada";return incoming;}
+      if(words[word]==feminine)return incoming;words[word]=feminine;lines[line]=string.Join(" ",words);return string.Join("\n",lines);
+    }
     public static string DamageLabel(bool healing,string incoming,out string reason){reason=null;if(!healing)return incoming;if(incoming=="Cura por Dano")return incoming;if(incoming!="Cura de Dano"){reason="rotulo Healing divergente";return incoming;}return "Cura por Dano";}
   }
   // A reviewed entry addition parsed from a diff record.
@@ -92,21 +102,5 @@ namespace BetterPortuguese.Core {
       if(!TokenGuard.Inventory(key).SequenceEqual(TokenGuard.Inventory(after.Value),StringComparer.Ordinal))throw new FormatException(ctx+"Functional tokens/tags changed against source key");
       return new EntryAddition(after);
     }
-  }
-  internal sealed class ModCatalog {
-    public const string BetterTooltipsGuid="com.gumatos.bettertooltips",BetterTooltipsVersion="0.1.6";
-    public sealed class Rule { public string Id,Kind,Source,Target; public string[] Slots; Regex matcher,wholeMatcher;
-      public Rule(Dictionary<string,object> row){JsonShape.Fields(row,new[]{"id","kind","source","ptBR","slots","approvalTaskId"});Id=JsonShape.Text(row["id"],false);Kind=JsonShape.Text(row["kind"],false);Source=JsonShape.Text(row["source"],false);Target=JsonShape.Text(row["ptBR"],false);Slots=JsonShape.Array(row["slots"]).Select(x=>JsonShape.Text(x,false)).ToArray();if(!Regex.IsMatch(Id,"^BT-[0-9]{4}$")||JsonShape.Text(row["approvalTaskId"],false)!="t_2e0fe616"||!new[]{"note","suffix","header","aura","fragment"}.Contains(Kind)||Source.Length==0||Target.Length==0)throw new FormatException("Invalid BT rule");if(!TokenGuard.Inventory(Source).SequenceEqual(TokenGuard.Inventory(Target),StringComparer.Ordinal))throw new FormatException("Mod functional tokens changed: "+Id);var src=Regex.Matches(Source,@"\{([0-9]+)\}").Cast<Match>().Select(m=>int.Parse(m.Groups[1].Value)).OrderBy(x=>x).ToArray();var dst=Regex.Matches(Target,@"\{([0-9]+)\}").Cast<Match>().Select(m=>int.Parse(m.Groups[1].Value)).OrderBy(x=>x).ToArray();if(!src.SequenceEqual(Enumerable.Range(0,Slots.Length))||!dst.SequenceEqual(src))throw new FormatException("Invalid template slots: "+Id);var pattern=Regex.Escape(Source);
-        for(int i=0;i<Slots.Length;i++){string token="{"+i+"}";string value=Slots[i]=="number"?@"[+−-]?[0-9]+(?:[.,][0-9]+)?":Slots[i]=="richNumber"?"(?:<color=#[0-9A-Fa-f]{6}>[+−-]?[0-9]+(?:[.,][0-9]+)?</color>|[+−-]?[0-9]+(?:[.,][0-9]+)?)":Slots[i]=="gameText"?@"[^<>\r\n]{1,512}?":Slots[i]=="opaque"?@"[^<>\r\n]{1,8192}?":null;if(value==null)throw new FormatException("Unknown slot type");pattern=pattern.Replace(Regex.Escape(token),"(?<v"+i+">"+value+")");}matcher=new Regex(@"\G(?:"+pattern+@")",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(30));wholeMatcher=new Regex(@"\A(?:"+pattern+@")\z",RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(30));}
-      public bool Match(string text,int start,Func<string,string> localize,out int length,out string result,bool whole=false){var m=(whole?wholeMatcher:matcher).Match(text,start);length=m.Success?m.Length:0;result=null;if(!m.Success)return false;result=Regex.Replace(Target,@"\{([0-9]+)\}",token=>{int i=int.Parse(token.Groups[1].Value);string raw=m.Groups["v"+i].Value;return Slots[i]=="gameText"?localize?.Invoke(raw)??raw:raw;});return true;}
-    }
-    public IReadOnlyList<Rule> Rules { get; }
-    public int Count => Rules.Count;
-    public static bool Enabled(Settings s,bool portuguese)=>s!=null&&s.Valid&&s.Active&&s.Variant==Conjunto.Corrigido&&s.IntegrateMods&&portuguese;
-    private ModCatalog(string json){var root=JsonShape.Object(StrictJson.Parse(json));JsonShape.Fields(root,new[]{"schemaVersion","locale","modGuid","modVersion","records"});if(JsonShape.Int(root["schemaVersion"])!=1||JsonShape.Text(root["locale"],false)!="pt-BR"||JsonShape.Text(root["modGuid"],false)!=BetterTooltipsGuid||JsonShape.Text(root["modVersion"],false)!=BetterTooltipsVersion)throw new FormatException("Invalid mod registry identity/version");var rules=JsonShape.Array(root["records"]).Select(x=>new Rule(JsonShape.Object(x))).ToList();if(rules.Count==0||rules.Select(r=>r.Id).Distinct().Count()!=rules.Count||rules.Select(r=>r.Kind+"\0"+r.Source).Distinct().Count()!=rules.Count)throw new FormatException("Empty/duplicate mod registry");Rules=rules.AsReadOnly();}
-    public static ModCatalog Parse(string json)=>new ModCatalog(json);
-    public bool TryWhole(string kind,string input,Func<string,string> localize,out string output){output=input;if(input==null)return false;foreach(var r in Rules.Where(r=>r.Kind==kind).OrderByDescending(r=>r.Source.Length))if(r.Match(input,0,localize,out int n,out string value,true)&&n==input.Length){output=value;return true;}return false;}
-    public bool TryNote(string input,Func<string,string> localize,out string output){output=input;if(input==null||input.Length>32768)return false;var sb=new StringBuilder(input.Length);int p=0;var rules=Rules.Where(r=>r.Kind=="note").OrderByDescending(r=>r.Source.Length).ToArray();while(p<input.Length){if(char.IsWhiteSpace(input[p])){sb.Append(input[p++]);continue;}bool matched=false;foreach(var r in rules)if(r.Match(input,p,localize,out int n,out string value)&&(p+n==input.Length||char.IsWhiteSpace(input[p+n]))){sb.Append(value);p+=n;matched=true;break;}if(!matched)return false;}output=sb.ToString();return true;}
-    public bool TryAura(string input,Func<string,string> localize,out string output){output=input;string suffix="";var m=Regex.Match(input,@" \(total [+−-]?[0-9]+(?:[.,][0-9]+)?%\)$",RegexOptions.CultureInvariant);if(m.Success){suffix=m.Value;input=input.Substring(0,m.Index);}if(!TryWhole("aura",input,localize,out string inner))return false;output=inner+suffix;return true;}
   }
 }

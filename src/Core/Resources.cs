@@ -22,13 +22,13 @@ namespace BetterPortuguese.Core
         /// </summary>
         public static readonly IReadOnlyDictionary<string, string> Expected = new Dictionary<string, string>
         {
-            { "correcoes.diff.json", "d1ca05dc582e0ffaf93516048c9a4c8d1edb26f128b86a02038057ed27e11a3f" },
-            { "manifest.json", "d0025db466f1fc2efde62ba6c1862afe66ec0d9887504ea6a117110f64bda592" },
-            { "pendencias.json", "778e0f9e0d269b15802ab620a18a5ffec1768aeb761428bbd0de75d66fb6dfaf" },
-            { "pt-BR.corrigido.json", "272e779795aa5c503ecf756b8c3f36259a1b9962daa313d9d32fbe58c49b7813" },
-            { "pt-BR.mods.json", "4310f52c22e08bc2e443a5db77984a6b86f346543b14074d1d5daa185cd20c6b" },
-            { "pt-BR.original.json", "d0518f22683fd912f4bebe87d521f8d3bbe8cc66fe7810b3b74413c24b7a6ca4" },
-            { "upstream.BP3.manifest.json", "2f9e7d57198881d1c2ec31b3332cdbe7e9162d24b34b5a7665299e61888c870e" }
+            { "correcoes.diff.json", "c5cf382f576609602d952799a9b0795bf5386b2cda2a80b3aae764087bfee3c4" },
+            { "manifest.json", "d3a36e8fab47190991b58bffd8e28747069912eb9db98d904be6e104e004ad0e" },
+            { "pendencias.json", "eba6bf0a29aa8e8cc325f4b9f8ab6d231bd993522c2b339334caa72f817f8ee0" },
+            { "pt-BR.corrigido.json", "9828dcd5448c643c550819b116bb497b0bb69c3a4546b9502e5233c0488f6d0a" },
+            { "pt-BR.mods.json", "b5012d8bcba39a0eed554b31aca4734bd593ddec75b575e4a2d602c81066ccbd" },
+            { "pt-BR.original.json", "4a9040bf072cb6db4fee341fdb0e0f7badefed9b82f798c65f4479876fff3072" },
+            { "upstream.BP3.manifest.json", "5fc1d42dba649314c967e2902b24d4734070406f26e6dc0d1eca25e289ba4230" }
         };
     }
 

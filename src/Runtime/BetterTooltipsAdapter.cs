@@ -86,7 +86,7 @@ namespace BetterPortuguese.Runtime {
             } catch (Exception e) {
                 // Every failed check or hook lands here; UnpatchSelf removes whatever was already
                 // patched under Owner.
-                ready = false; harmony.UnpatchSelf();
+                ready = false; harmony.UnpatchAll(Owner);
                 warnings?.Write("BP-MODS desativado, base independente: " + e.GetType().Name + ": " + e.Message);
             }
         }
@@ -120,7 +120,7 @@ namespace BetterPortuguese.Runtime {
         private static string Cut(string text) { var r = text.Replace("\n", "\\n"); return r.Length > 400 ? r.Substring(0, 400) + "…" : r; }
 
         private static bool Enabled() {
-            if (ready && localizing == 0 && ModCatalog.Enabled(settings?.Invoke(), OptionsManager.CurrentLanguage == LanguageChoice.portuguese_brazil)) return true;
+            if (ready && localizing == 0 && ModCatalog.Enabled(settings?.Invoke(), OptionsManager.CurrentLanguage == LanguageChoice.BrazilianPortuguese)) return true;
             // The warning is skipped while nested, so the LocalizeName call itself adds no log
             // noise.
             if (localizing == 0) warnings?.Write("BP-MODS preservou BT/vanilla: adaptador/config/idioma fora do escopo ativo Corrigido+IntegracaoMods+pt-BR.");

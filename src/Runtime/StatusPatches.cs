@@ -82,7 +82,7 @@ namespace BetterPortuguese.Runtime
                 ) { priority = 0 };
                 // Prefix only; every other patch kind is null.
                 harmony.Patch(
-                    target, hook, null, null, null, null
+                    target, hook, null, null, null
                 );
                 HarmonyLib.Patches patches = HarmonyLib.Harmony.GetPatchInfo(target);
                 const string Owner = "com.obberix.betterportuguese";
