@@ -309,7 +309,7 @@ namespace BetterPortuguese {
                 if (nameText == null || !nameText.gameObject.activeInHierarchy) return;
                 UnityEngine.RectTransform btn = nameText.rectTransform, parent = host;
                 float unit = parent.lossyScale.x;
-                // Guards the divisions by unit below against a zero or near-zero world scale.
+                // Guards the scaling by unit below against a zero or near-zero world scale.
                 if (unit <= 0.0001f) unit = 1f;
 
                 float hostWidth = host.sizeDelta.x;
@@ -327,10 +327,9 @@ namespace BetterPortuguese {
                     title.rectTransform.offsetMax = UnityEngine.Vector2.zero;
                 }
 
-                // Plate width in world units via the parent's x scale, whereas the gap and the 3
-                // px offset are divided by that scale.
+                // Plate width, the gap and the 3 px offset in world units via the parent's x scale.
                 float globalWidth = hostWidth * unit;
-                float gap = GapPx / unit; // espaco-base visual medido entre FAV/BID e a placa
+                float gap = GapPx * unit; // espaco-base visual medido entre FAV/BID e a placa
                 // Borda esquerda da aba.
                 float leftTabX = btn.TransformPoint(new UnityEngine.Vector3(-btn.rect.width * btn.pivot.x, 0f, 0f)).x;
                 // Centro vertical do texto da aba, independente do pivot.
@@ -339,7 +338,7 @@ namespace BetterPortuguese {
                 // Offsets by the pivot so the plate's right edge lands on rightEdge for any pivot.
                 // Example: world width 146 with pivot x 0.5 gives hostX = rightEdge - 73.
                 float hostX = rightEdge - globalWidth * (1f - host.pivot.x);
-                float hostY = textCenterY - 3f / unit; // ajuste vertical de 3 px
+                float hostY = textCenterY - 3f * unit; // ajuste vertical de 3 px
                 host.position = new UnityEngine.Vector3(hostX, hostY, host.position.z);
 
                 // Logged once per session. The catch shares the flag, so only the first

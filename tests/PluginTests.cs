@@ -154,5 +154,14 @@ public sealed class PluginTests
         // Tab left edge 500 (pivot 0): right edge 500 - 89 = 411, centre 411 - 73; y centre 220 - 3.
         Assert.Equal(338f, plate.Rect.position.x);
         Assert.Equal(217f, plate.Rect.position.y);
+
+        // Canvas world scale 2: width, gap and offset all scale; right edge 500 - 178 = 322,
+        // centre 322 - 146; y centre 200 + 40 - 6.
+        var scale = new Vector3(2f, 2f, 1f);
+        plate.Rect = new RectTransform { sizeDelta = new Vector2(146f, 30f), pivot = new Vector2(0.5f, 0.5f), lossyScale = scale };
+        tab.rectTransform.lossyScale = scale;
+        menus.LayoutHeader();
+        Assert.Equal(176f, plate.Rect.position.x);
+        Assert.Equal(234f, plate.Rect.position.y);
     }
 }

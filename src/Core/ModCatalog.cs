@@ -117,10 +117,11 @@ namespace BetterPortuguese.Core
                     string expr = Slots[i] == "number" ? S : Slots[i] == "richNumber" ? @"(?:<color=#[0-9A-Fa-f]{6}>" + S + @"</color>|" + S + ")" : Slots[i] == "gameText" ? @"[^<>\r\n]{1,512}?" : Slots[i] == "opaque" ? @"[^<>\r\n]{1,8192}?" : throw new FormatException("Unknown slot type");
                     pattern = pattern.Replace(Regex.Escape("{" + i + "}"), "(?<v" + i + ">" + expr + ")");
                 }
-                // \G pins matcher to the start offset used while scanning notes, and wholeMatcher
+                // \G pins matcher to the start offset used while scanning notes, and its match ends
+                // at whitespace or the text end, so a lazy slot takes the whole word; wholeMatcher
                 // must cover the entire string. Both time out after 30 ms, which throws
                 // RegexMatchTimeoutException.
-                matcher = new Regex(@"\G(?:" + pattern + ")", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(30));
+                matcher = new Regex(@"\G(?:" + pattern + @")(?=\s|\z)", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(30));
                 wholeMatcher = new Regex(@"\A(?:" + pattern + @")\z", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(30));
             }
             /// <summary>
