@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BetterPortuguese.Core;
@@ -126,11 +125,11 @@ namespace BetterPortuguese {
             }
 
             harmony = new Harmony(Guid);
-            Install("consulta da lista", () => Bindings.ListTarget(), "ListPostfix");
+            Install("consulta da lista", Bindings.ListTarget, "ListPostfix");
             Install("fila/config/refresh", () => Bindings.Exact(typeof(GUIManager), "Update", typeof(void), false), "MainThreadPostfix");
             CompositionPatches.Install(harmony, () => States.Current, limited, s => log.LogInfo(s));
             StatusPatches.Install(harmony, () => States.Current, limited, s => log.LogInfo(s));
-            Runtime.EventEffectText.Install(harmony, () => States.Current, limited, s => log.LogInfo(s));
+            EventEffectText.Install(harmony, () => States.Current, limited, s => log.LogInfo(s));
             if (mods != null) {
                 BetterTooltipsAdapter.Install(mods, () => States.Current, limited, s => log.LogInfo(s));
             }
@@ -207,7 +206,7 @@ namespace BetterPortuguese {
         /// settings and the game's list. A null answer, a null overlay or any exception leaves the
         /// game's list as the result.
         /// </summary>
-        private static void ListPostfix(string original, LanguageChoice languageChoice, bool fallbackToTranslatorKey, ref System.Collections.Generic.List<LocalizationEntry> __result) {
+        private static void ListPostfix(string original, LanguageChoice languageChoice, bool fallbackToTranslatorKey, ref List<LocalizationEntry> __result) {
             var vanilla = __result;
             try {
                 if (!firstLookup) {
@@ -259,7 +258,7 @@ namespace BetterPortuguese {
     // posicao da placa para caber o titulo traduzido.
     internal static class HeaderBarLayout {
         const float PaddingLocal = 8f, GapPx = 89f, TransbordoLocal = 4f;
-        static System.Reflection.FieldInfo plateField, rectField, labelField;
+        static FieldInfo plateField, rectField, labelField;
         static bool diag;
         static Action<string> warn;
 
@@ -279,7 +278,7 @@ namespace BetterPortuguese {
                 labelField = AccessTools.Field(plateType, "Label");
                 if (rectField == null || labelField == null) { log("HeaderBarLayout: HeaderPlate sem Rect/Label; barra intacta."); return; }
                 harmony.Patch(target, postfix: new HarmonyMethod(typeof(HeaderBarLayout)
-                    .GetMethod(nameof(Postfix), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
+                    .GetMethod(nameof(Postfix), BindingFlags.NonPublic | BindingFlags.Static)));
                 int owned = 0;
                 foreach (var p in Harmony.GetPatchInfo(target).Postfixes) if (p.owner == harmony.Id) owned++;
                 // warn is assigned only after a successful patch; Postfix uses it for its single

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Collections.ObjectModel; using System.Globalization; using System.Linq; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions;
+using System; using System.Collections.Generic; using System.Collections.ObjectModel; using System.Linq; using System.Text; using System.Text.RegularExpressions;
 namespace BetterPortuguese.Core {
   // The diff is the minimal forensic index; the corrected snapshot supplies the actual values.
   internal sealed class Catalog {

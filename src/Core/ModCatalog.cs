@@ -109,12 +109,12 @@ namespace BetterPortuguese.Core
                 var pattern = Regex.Escape(Source);
                 for (int i = 0; i < Slots.Length; i++)
                 {
-                    const string S = @"[+−-]?[0-9]+(?:[.,][0-9]+)?";
+                    const string Number = @"[+−-]?[0-9]+(?:[.,][0-9]+)?";
                     // number allows a sign and one decimal part. richNumber also allows it inside
                     // a six-hex color tag. gameText and opaque lazily take 1–512 or 1–8192
                     // characters with no tags or line breaks, so the literal text that follows
                     // decides where the slot ends.
-                    string expr = Slots[i] == "number" ? S : Slots[i] == "richNumber" ? @"(?:<color=#[0-9A-Fa-f]{6}>" + S + @"</color>|" + S + ")" : Slots[i] == "gameText" ? @"[^<>\r\n]{1,512}?" : Slots[i] == "opaque" ? @"[^<>\r\n]{1,8192}?" : throw new FormatException("Unknown slot type");
+                    string expr = Slots[i] == "number" ? Number : Slots[i] == "richNumber" ? @"(?:<color=#[0-9A-Fa-f]{6}>" + Number + @"</color>|" + Number + ")" : Slots[i] == "gameText" ? @"[^<>\r\n]{1,512}?" : Slots[i] == "opaque" ? @"[^<>\r\n]{1,8192}?" : throw new FormatException("Unknown slot type");
                     pattern = pattern.Replace(Regex.Escape("{" + i + "}"), "(?<v" + i + ">" + expr + ")");
                 }
                 // \G pins matcher to the start offset used while scanning notes, and its match ends
@@ -149,8 +149,8 @@ namespace BetterPortuguese.Core
         const string Number = @"[+−-]?[0-9]+(?:[.,][0-9]+)?";
         static readonly Regex Colors = new Regex(@"<color=#[0-9A-Fa-f]{6}>(?<body>[^<>]*)</color>", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50));
         static readonly Regex AttributeSuffix = new Regex(@" \(<color=#[0-9A-Fa-f]{6}>(?<parts>[^<>\r\n]+)</color>\)$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(30));
-        static readonly Regex AttributePart = new Regex(@"^(?<number>[+−-]?[0-9]+(?:[.,][0-9]+)?) (?<label>[^<>\r\n]+)$", RegexOptions.CultureInvariant);
-        static readonly Regex ValueSuffix = new Regex(@" \((?:<color=#[0-9A-Fa-f]{6}>)?[+−-]?[0-9]+(?:[.,][0-9]+)?(?:</color>)?(?: health for you| health per turn for you|% increased damage right now| damage per turn for you)\)\.$", RegexOptions.CultureInvariant);
+        static readonly Regex AttributePart = new Regex(@"^(?<number>" + Number + @") (?<label>[^<>\r\n]+)$", RegexOptions.CultureInvariant);
+        static readonly Regex ValueSuffix = new Regex(@" \((?:<color=#[0-9A-Fa-f]{6}>)?" + Number + @"(?:</color>)?(?: health for you| health per turn for you|% increased damage right now| damage per turn for you)\)\.$", RegexOptions.CultureInvariant);
         /// <summary>
         /// Text before the first span colored C8B090, or before the span that starts with the aura
         /// header, is the styled part. If it ends in a value or attribute suffix that the original
@@ -242,7 +242,7 @@ namespace BetterPortuguese.Core
             // For "A + B 15% damage per stack", the names are A and B, the number is 15, the
             // effect is "% damage" and the stack is " per stack". Two fixed effects come from
             // fragment rules; other effects are localized after their "% " or space.
-            var m = Regex.Match(item, @"^(?<names>.+) (?<number>[+−-]?[0-9]+(?:[.,][0-9]+)?)(?<effect>%? [^<>]+?)(?<stack> per stack)?$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(30)); if (!m.Success) throw new FormatException("Unknown BT synergy layout");
+            var m = Regex.Match(item, @"^(?<names>.+) (?<number>" + Number + @")(?<effect>%? [^<>]+?)(?<stack> per stack)?$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(30)); if (!m.Success) throw new FormatException("Unknown BT synergy layout");
             var names = string.Join(" + ", m.Groups["names"].Value.Split(new[] { " + " }, StringSplitOptions.None).Select(n => localize(n)));
             var effect = m.Groups["effect"].Value;
             effect = effect == "% damage" || effect == "% Max Health" ? Fragment(map, effect) : (effect.StartsWith("% ", StringComparison.Ordinal) ? "% " + localize(effect.Substring(2)) : " " + localize(effect.Substring(1)));

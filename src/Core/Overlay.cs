@@ -6,7 +6,6 @@
  * entries for a key still equal the original baseline, logging each distinct conflict once.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 

@@ -16,7 +16,6 @@ using System.Reflection;
 using BepInEx.Bootstrap;
 using BetterPortuguese.Core;
 using HarmonyLib;
-using TMPro;
 
 namespace BetterPortuguese.Runtime {
     internal static class BetterTooltipsAdapter {

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Reflection;
-using TMPro;
 using BetterPortuguese.Core;
 
 namespace BetterPortuguese.Runtime {

@@ -11,7 +11,6 @@ using System.Reflection;
 using BetterPortuguese.Core;
 using HarmonyLib;
 using TMPro;
-using UnityEngine;
 
 namespace BetterPortuguese.Runtime
 {

@@ -6,6 +6,7 @@
  * argument with the composed text. Its first exception turns it off for the rest of the session.
  */
 using System;
+using System.Linq;
 using System.Reflection;
 using BetterPortuguese.Core;
 using HarmonyLib;
@@ -33,7 +34,7 @@ namespace BetterPortuguese.Runtime
         static Action<string> info;
 
         public static void Install(
-            HarmonyLib.Harmony harmony,
+            Harmony harmony,
             Func<Settings> current,
             OnceLog limited,
             Action<string> log
@@ -84,19 +85,18 @@ namespace BetterPortuguese.Runtime
                 harmony.Patch(
                     target, hook, null, null, null
                 );
-                HarmonyLib.Patches patches = HarmonyLib.Harmony.GetPatchInfo(target);
+                Patches patches = Harmony.GetPatchInfo(target);
                 const string Owner = "com.obberix.betterportuguese";
                 // Null patch info, or anything other than exactly one prefix from this add-on,
                 // refuses the install. ready then stays false, so a prefix already attached
                 // returns at once.
-                if (patches == null || System.Linq.Enumerable.Count(
-                        patches.Prefixes, p => p.owner == Owner) != 1)
+                if (patches == null ||
+                    patches.Prefixes.Count(p => p.owner == Owner) != 1)
                     throw new InvalidOperationException(
                         "ownership inesperado: GameLogic.OverheadMessage"
                     );
                 // Patches from other owners are only reported, not refused.
-                foreach (string owner in
-                         System.Linq.Enumerable.Where(patches.Owners, o => o != Owner))
+                foreach (string owner in patches.Owners.Where(o => o != Owner))
                     warnings?.Write(
                         "BP-COMP-STATUS outro owner em " +
                         "OverheadMessage: " + owner + "; cosmetica apenas."
@@ -124,11 +124,10 @@ namespace BetterPortuguese.Runtime
         )
         {
             if (method == null ||
-                System.Linq.Enumerable.Count(
-                    method.GetParameters(),
+                method.GetParameters().Count(
                     p => p.Name == name && p.ParameterType == type
                 ) != 1)
-                throw new System.MissingMethodException(
+                throw new MissingMethodException(
                     "BP-COMP-STATUS argumento ausente ou alterado: " + name
                 );
         }

@@ -42,7 +42,7 @@ namespace BetterPortuguese.Runtime
                     typeof(Dictionary<TextOrTMPText, string>))
                 {
                     originals = null;
-                    throw new System.MissingFieldException(
+                    throw new MissingFieldException(
                         "OptionsManager.OriginalTextValues dictionary unavailable; reopen UI to refresh."
                     );
                 }
