@@ -306,8 +306,8 @@ namespace BetterPortuguese {
                 var tab = __instance.TabCharacter;
                 var nameText = tab != null ? tab.TextMeshProUGUI : null;
                 if (nameText == null || !nameText.gameObject.activeInHierarchy) return;
-                UnityEngine.RectTransform btn = nameText.rectTransform, parent = host;
-                float unit = parent.lossyScale.x;
+                UnityEngine.RectTransform tabLabel = nameText.rectTransform;
+                float unit = host.lossyScale.x;
                 // Guards the scaling by unit below against a zero or near-zero world scale.
                 if (unit <= 0.0001f) unit = 1f;
 
@@ -326,13 +326,13 @@ namespace BetterPortuguese {
                     title.rectTransform.offsetMax = UnityEngine.Vector2.zero;
                 }
 
-                // Plate width, the gap and the 3 px offset in world units via the parent's x scale.
+                // Plate width, the gap and the 3 px offset in world units via the plate's world x scale.
                 float globalWidth = hostWidth * unit;
                 float gap = GapPx * unit; // espaco-base visual medido entre FAV/BID e a placa
                 // Borda esquerda da aba.
-                float leftTabX = btn.TransformPoint(new UnityEngine.Vector3(-btn.rect.width * btn.pivot.x, 0f, 0f)).x;
+                float leftTabX = tabLabel.TransformPoint(new UnityEngine.Vector3(-tabLabel.rect.width * tabLabel.pivot.x, 0f, 0f)).x;
                 // Centro vertical do texto da aba, independente do pivot.
-                float textCenterY = btn.TransformPoint(new UnityEngine.Vector3((0.5f - btn.pivot.x) * btn.rect.width, (0.5f - btn.pivot.y) * btn.rect.height, 0f)).y;
+                float textCenterY = tabLabel.TransformPoint(new UnityEngine.Vector3((0.5f - tabLabel.pivot.x) * tabLabel.rect.width, (0.5f - tabLabel.pivot.y) * tabLabel.rect.height, 0f)).y;
                 float rightEdge = leftTabX - gap;
                 // Offsets by the pivot so the plate's right edge lands on rightEdge for any pivot.
                 // Example: world width 146 with pivot x 0.5 gives hostX = rightEdge - 73.

@@ -160,15 +160,15 @@ namespace BetterPortuguese.Core
         public static string Rebase(ModCatalog map, string original, string localized, string generated, Func<string, string> localize)
         {
             if (generated == null || localized == null || original == null || generated == original) return localized;
-            int blue = generated.Length;
+            int appendedAt = generated.Length;
             foreach (Match m in Colors.Matches(generated))
                 if (m.Value.StartsWith("<color=#C8B090>", StringComparison.Ordinal) || m.Groups["body"].Value.StartsWith(AuraHeader, StringComparison.Ordinal))
                 {
-                    blue = m.Index;
-                    while (blue > 0 && generated[blue - 1] == '\n') blue--;
+                    appendedAt = m.Index;
+                    while (appendedAt > 0 && generated[appendedAt - 1] == '\n') appendedAt--;
                     break;
                 }
-            string styles = generated.Substring(0, blue).TrimEnd();
+            string styles = generated.Substring(0, appendedAt).TrimEnd();
             string prefix = localized;
             var value = ValueSuffix.Match(styles);
             if (value.Success && !original.EndsWith(value.Value, StringComparison.Ordinal))
@@ -189,7 +189,7 @@ namespace BetterPortuguese.Core
                     prefix = localized.TrimEnd() + match.Value.Replace(match.Groups["parts"].Value, translated);
                 }
             }
-            return prefix + generated.Substring(blue);
+            return prefix + generated.Substring(appendedAt);
         }
         /// <summary>
         /// "+2 A, -1 B" becomes "+2 " plus localize("A"), then ", -1 " plus localize("B"). A part
@@ -211,8 +211,8 @@ namespace BetterPortuguese.Core
             {
                 var body = m.Groups["body"].Value; string result;
                 if (ownedNotes.Contains(body)) { if (!map.TryNote(body, localize, out result)) { refusal?.Invoke("nota BT fora do mapa; bloco preservado"); return m.Value; } }
-                else if (body.StartsWith("Your active shrine auras: ", StringComparison.Ordinal)) result = Blue(map, body, AuraHeader, localize, false);
-                else if (body.StartsWith("Your skills on this status: ", StringComparison.Ordinal)) result = Blue(map, body, SynergyHeader, localize, true);
+                else if (body.StartsWith("Your active shrine auras: ", StringComparison.Ordinal)) result = TranslateHeaderList(map, body, AuraHeader, localize, false);
+                else if (body.StartsWith("Your skills on this status: ", StringComparison.Ordinal)) result = TranslateHeaderList(map, body, SynergyHeader, localize, true);
                 else return m.Value;
                 return m.Value.Substring(0, m.Groups["body"].Index - m.Index) + result + "</color>";
             });
@@ -222,7 +222,7 @@ namespace BetterPortuguese.Core
         /// translated. A missing period, an untranslated header or an unmapped aura returns the
         /// English body whole.
         /// </summary>
-        static string Blue(ModCatalog map, string body, string header, Func<string, string> localize, bool synergy)
+        static string TranslateHeaderList(ModCatalog map, string body, string header, Func<string, string> localize, bool synergy)
         {
             if (!body.EndsWith(".", StringComparison.Ordinal) || !map.TryWhole("header", header, localize, out var h)) return body;
             var items = body.Substring(header.Length + 1, body.Length - header.Length - 2).Split(new[] { "; " }, StringSplitOptions.None);

@@ -96,11 +96,11 @@ namespace BetterPortuguese.Runtime {
         /// must then have exactly one patch owned by Owner, otherwise it throws and Install
         /// unpatches.
         /// </summary>
-        private static void Hook(Harmony harmony, MethodInfo target, string pre, string post, string fin) {
-            HarmonyMethod M(string name) => name == null ? null : new HarmonyMethod(typeof(BetterTooltipsAdapter).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.Last, after = new[] { "com.obberix.bettertooltips" } };
-            harmony.Patch(target, prefix: M(pre), postfix: M(post), finalizer: M(fin));
-            var info = Harmony.GetPatchInfo(target);
-            if ((pre != null && info.Prefixes.Count(x => x.owner == Owner) != 1) || (post != null && info.Postfixes.Count(x => x.owner == Owner) != 1) || (fin != null && info.Finalizers.Count(x => x.owner == Owner) != 1))
+        private static void Hook(Harmony harmony, MethodInfo target, string prefix, string postfix, string finalizer) {
+            HarmonyMethod Handler(string name) => name == null ? null : new HarmonyMethod(typeof(BetterTooltipsAdapter).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.Last, after = new[] { "com.obberix.bettertooltips" } };
+            harmony.Patch(target, prefix: Handler(prefix), postfix: Handler(postfix), finalizer: Handler(finalizer));
+            var patches = Harmony.GetPatchInfo(target);
+            if ((prefix != null && patches.Prefixes.Count(x => x.owner == Owner) != 1) || (postfix != null && patches.Postfixes.Count(x => x.owner == Owner) != 1) || (finalizer != null && patches.Finalizers.Count(x => x.owner == Owner) != 1))
                 throw new InvalidOperationException("Adapter ownership mismatch: " + target.Name);
         }
 

@@ -15,13 +15,13 @@ namespace BetterPortuguese.Runtime {
         /// DeclaredOnly limits lookups to members declared on the type itself, excluding inherited
         /// ones.
         /// </summary>
-        private const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        private const BindingFlags DeclaredMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         /// <summary>
         /// Returns only a non-generic method with the exact parameter types, static-ness and return
         /// type. Anything else throws MissingMethodException, which the install paths catch.
         /// </summary>
         public static MethodInfo Exact(Type type, string name, Type result, bool isStatic, params Type[] parameters) {
-            var m = type.GetMethod(name, (isStatic ? BindingFlags.Static : BindingFlags.Instance) | F, null, parameters, null);
+            var m = type.GetMethod(name, (isStatic ? BindingFlags.Static : BindingFlags.Instance) | DeclaredMembers, null, parameters, null);
             if (m == null || m.IsStatic != isStatic || m.ReturnType != result || m.ContainsGenericParameters) throw new MissingMethodException(type.FullName, name);
             return m;
         }

@@ -22,7 +22,7 @@ namespace BetterPortuguese.Runtime
     internal static class CompositionPatches
     {
         /// <summary>
-        /// Texts already reported by infoOnce; each distinct text is logged only the first time it
+        /// Texts already reported by InfoOnce; each distinct text is logged only the first time it
         /// is added, for the life of the process.
         /// </summary>
         private static readonly HashSet<string> applied =
@@ -470,7 +470,7 @@ namespace BetterPortuguese.Runtime
                     // is only logged.
                     if (fortuneReason != null)
                         warnings?.Write("BP-COMP Fortuna preservada: " + fortuneReason);
-                    if (original != subtitle) infoOnce("subtitulo de Fortuna corrigido");
+                    if (original != subtitle) InfoOnce("subtitulo de Fortuna corrigido");
                     return;
                 }
                 // The flag and depth checks come before Enabled, so ordinary tooltips never write
@@ -492,7 +492,7 @@ namespace BetterPortuguese.Runtime
                     );
                 subtitle = changed;
                 if (original != changed)
-                    infoOnce("raridade corrigida");
+                    InfoOnce("raridade corrigida");
             }
             catch (Exception error)
             {
@@ -533,7 +533,7 @@ namespace BetterPortuguese.Runtime
                     warnings?.Write("BP-COMP rotulo preservado: " + reason);
                 __result = changed;
                 if (original != changed)
-                    infoOnce("Healing corrigido para Cura por Dano");
+                    InfoOnce("Healing corrigido para Cura por Dano");
             }
             catch (Exception error)
             {
@@ -642,7 +642,7 @@ namespace BetterPortuguese.Runtime
                     "<color=#".Length + 6;
                 __result = original.Substring(0, header + 1) + "Dano físico" +
                     original.Substring(header + 1 + "Dano Físico".Length);
-                infoOnce(
+                InfoOnce(
                     "rotulo de arma fisica corrigido em Tooltip.AppendItemMods"
                 );
             }
@@ -659,7 +659,7 @@ namespace BetterPortuguese.Runtime
         /// <summary>
         /// Logs each distinct text once, prefixed and ending with a period.
         /// </summary>
-        private static void infoOnce(string text)
+        private static void InfoOnce(string text)
         {
             if (applied.Add(text))
                 info?.Invoke("BP-COMP: " + text + ".");
