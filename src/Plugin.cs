@@ -20,7 +20,7 @@ using HarmonyLib;
 
 namespace BetterPortuguese {
     [BepInPlugin(Guid, "BetterPortuguese", Versao)]
-    [BepInDependency("com.obberix.bettertooltips", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ModCatalog.BetterTooltipsGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin {
         public const string Guid = "com.obberix.betterportuguese";
         public const string Versao = "0.2.9";
@@ -109,7 +109,7 @@ namespace BetterPortuguese {
                 // the catalog corrects.
                 changedKeys = new HashSet<string>(catalog.Changed.Keys, StringComparer.Ordinal);
                 overlay = new Overlay<LocalizationEntry>(catalog, Bindings.Equal, Bindings.Clone, limited);
-                log.LogInfo("BetterPortuguese 0.2.9: snapshots completos; " + catalog.Original.Records.Count + " registros; " + catalog.Changed.Count + " chaves corrigidas aprovadas.");
+                log.LogInfo("BetterPortuguese " + Versao + ": snapshots completos; " + catalog.Original.Records.Count + " registros; " + catalog.Changed.Count + " chaves corrigidas aprovadas.");
             } catch (Exception e) {
                 overlay = null;
                 log.LogError("BetterPortuguese: camada base desativada: " + e.Message);
@@ -119,7 +119,7 @@ namespace BetterPortuguese {
             try {
                 // mods stays null on failure, which skips only the tooltip adapter below.
                 mods = Resources.LoadMods(typeof(Plugin).Assembly);
-                log.LogInfo("BetterPortuguese: registry de mods = " + mods.Count + " regras aprovadas (BetterTooltips 0.1.6).");
+                log.LogInfo("BetterPortuguese: registry de mods = " + mods.Count + " regras aprovadas (BetterTooltips " + ModCatalog.BetterTooltipsVersion + ").");
             } catch (Exception e) {
                 log.LogWarning("BetterPortuguese: camada de mods desativada, base independente: " + e.Message);
             }
@@ -134,7 +134,7 @@ namespace BetterPortuguese {
                 BetterTooltipsAdapter.Install(mods, () => States.Current, limited, s => log.LogInfo(s));
             }
             HeaderBarLayout.Install(harmony, s => log.LogInfo(s));
-            log.LogInfo("BetterPortuguese 0.2.9 carregado.");
+            log.LogInfo("BetterPortuguese " + Versao + " carregado.");
         }
 
         /// <summary>

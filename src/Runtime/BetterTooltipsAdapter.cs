@@ -50,9 +50,9 @@ namespace BetterPortuguese.Runtime {
             warnings = limited; info = log; settings = current; map = catalog;
             var harmony = new Harmony(Owner);
             try {
-                if (!Chainloader.PluginInfos.TryGetValue("com.obberix.bettertooltips", out var bt))
+                if (!Chainloader.PluginInfos.TryGetValue(ModCatalog.BetterTooltipsGuid, out var bt))
                     throw new InvalidOperationException("BetterTooltips ausente; sem adaptador");
-                if (bt.Metadata.Version.ToString() != "0.1.6")
+                if (bt.Metadata.Version.ToString() != ModCatalog.BetterTooltipsVersion)
                     throw new InvalidOperationException("versao BT nao homologada: " + bt.Metadata.Version);
                 // Compared as a hex digest string; a differing assembly throws and disables the
                 // adapter.
@@ -81,7 +81,7 @@ namespace BetterPortuguese.Runtime {
                 Hook(harmony, display, "DisplayPrefix", "DisplayPostfix", null);
                 diagLog = new OnceLog(log, 200);
                 ready = true;
-                info?.Invoke("BP-MODS: 1 adaptador registrado, BetterTooltips 0.1.6; " + map.Count + " regras; origem BP -> montagem/ordem BT -> traducao final; nenhum patch novo em Update.");
+                info?.Invoke("BP-MODS: 1 adaptador registrado, BetterTooltips " + ModCatalog.BetterTooltipsVersion + "; " + map.Count + " regras; origem BP -> montagem/ordem BT -> traducao final; nenhum patch novo em Update.");
             } catch (Exception e) {
                 // Every failed check or hook lands here; UnpatchSelf removes whatever was already
                 // patched under Owner.
@@ -97,7 +97,7 @@ namespace BetterPortuguese.Runtime {
         /// unpatches.
         /// </summary>
         private static void Hook(Harmony harmony, MethodInfo target, string prefix, string postfix, string finalizer) {
-            HarmonyMethod Handler(string name) => name == null ? null : new HarmonyMethod(typeof(BetterTooltipsAdapter).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.Last, after = new[] { "com.obberix.bettertooltips" } };
+            HarmonyMethod Handler(string name) => name == null ? null : new HarmonyMethod(typeof(BetterTooltipsAdapter).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)) { priority = Priority.Last, after = new[] { ModCatalog.BetterTooltipsGuid } };
             harmony.Patch(target, prefix: Handler(prefix), postfix: Handler(postfix), finalizer: Handler(finalizer));
             var patches = Harmony.GetPatchInfo(target);
             if ((prefix != null && patches.Prefixes.Count(x => x.owner == Owner) != 1) || (postfix != null && patches.Postfixes.Count(x => x.owner == Owner) != 1) || (finalizer != null && patches.Finalizers.Count(x => x.owner == Owner) != 1))

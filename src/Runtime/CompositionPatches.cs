@@ -311,7 +311,7 @@ namespace BetterPortuguese.Runtime
                 target, Hook(prefix), Hook(postfix), null, Hook(finalizer)
             );
             Patches patches = Harmony.GetPatchInfo(target);
-            const string Owner = "com.obberix.betterportuguese";
+            const string Owner = Plugin.Guid;
             if ((prefix != null && patches.Prefixes.Count(
                     p => p.owner == Owner
                 ) != 1) ||

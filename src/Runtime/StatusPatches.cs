@@ -86,7 +86,7 @@ namespace BetterPortuguese.Runtime
                     target, hook, null, null, null
                 );
                 Patches patches = Harmony.GetPatchInfo(target);
-                const string Owner = "com.obberix.betterportuguese";
+                const string Owner = Plugin.Guid;
                 // Null patch info, or anything other than exactly one prefix from this add-on,
                 // refuses the install. ready then stays false, so a prefix already attached
                 // returns at once.
