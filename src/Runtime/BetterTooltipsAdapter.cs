@@ -20,7 +20,7 @@ using HarmonyLib;
 namespace BetterPortuguese.Runtime {
     internal static class BetterTooltipsAdapter {
         /// <summary>
-        /// A separate Harmony id, so UnpatchSelf on failure removes only this adapter's patches.
+        /// A separate Harmony id, so UnpatchAll(Owner) on failure removes only this adapter's patches.
         /// </summary>
         public const string Owner = "com.obberix.betterportuguese.mods.bettertooltips";
         private static ModCatalog map;
@@ -43,7 +43,7 @@ namespace BetterPortuguese.Runtime {
         /// </summary>
         public static int Count => ready ? 1 : 0;
 
-        // SCOPE-GUARD: o alvo aprovado e a camada de origem e o exibidor do BT. Nao
+        // O alvo aprovado e a camada de origem e o exibidor do BT. Nao
         // adicionamos outro tooltip system; se qualquer precondicao ou assinatura mudar,
         // desligamos somente este adaptador e preservamos a base independente.
         public static void Install(ModCatalog catalog, Func<Settings> current, OnceLog limited, Action<string> log) {
@@ -83,7 +83,7 @@ namespace BetterPortuguese.Runtime {
                 ready = true;
                 info?.Invoke("BP-MODS: 1 adaptador registrado, BetterTooltips " + ModCatalog.BetterTooltipsVersion + "; " + map.Count + " regras; origem BP -> montagem/ordem BT -> traducao final; nenhum patch novo em Update.");
             } catch (Exception e) {
-                // Every failed check or hook lands here; UnpatchSelf removes whatever was already
+                // Every failed check or hook lands here; UnpatchAll(Owner) removes whatever was already
                 // patched under Owner.
                 ready = false; harmony.UnpatchAll(Owner);
                 warnings?.Write("BP-MODS desativado, base independente: " + e.GetType().Name + ": " + e.Message);
